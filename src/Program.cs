@@ -448,11 +448,11 @@ Usage: XVIDEO infile [outfile] [arguments]
             // pixels plus Border, and each tile needs its trailing border to be counted. With
             // width 50, outer border 0 and border 1, 50 / 17 gives 2 tiles across, and the leftover
             // columns are ignored.
-            int tilesetTiles = ((inBmp.Width - Settings.OuterBorder) / (16 + Settings.Border)) * ((inBmp.Height - Settings.OuterBorder) / (16 + Settings.Border)); if (tilesetTiles == 0) throw new ApplicationException("Tileset bitmap must be 16x16 or larger!");
-            byte[][] htArray = new byte[tilesetTiles][];
-
             int widthTiles = ((inBmp.Width - Settings.OuterBorder) / (16 + Settings.Border));
             int heightTiles = ((inBmp.Height - Settings.OuterBorder) / (16 + Settings.Border));
+
+            int tilesetTiles = widthTiles * heightTiles; if (tilesetTiles == 0) throw new ApplicationException("Tileset bitmap must be 16x16 or larger!");
+            byte[][] htArray = new byte[tilesetTiles][];
 
             int counter = 0;
 
@@ -460,8 +460,8 @@ Usage: XVIDEO infile [outfile] [arguments]
             {
                 for (int x = 0; x < widthTiles; x++)
                 {
-                    // The tile origin is OuterBorder + x*16 + x*Border. Tiles are taken left to right, then top
-                    // to bottom, which fixes the _0, _1, ... label numbering.
+                    // The tile origin is OuterBorder + x*16 + x*Border. Tiles are taken left to
+                    // right, then top to bottom, which fixes the _0, _1, ... label numbering.
                     Bitmap tilebmp = inBmp.Clone(new Rectangle(Settings.OuterBorder + (x << 4) + (x * Settings.Border), Settings.OuterBorder + (y << 4) + (y * Settings.Border), 16, 16), inBmp.PixelFormat);
 
                     htArray[counter++] = ExecuteTile(tilebmp);
