@@ -1,7 +1,7 @@
 namespace XVIDTOOL {
     internal static class LZCompressor {
         public static byte[] Compress(byte[] input) {
-            byte[] output = new byte[input.Length];
+            byte[] output = new byte[input.Length * 2];
             int opos = 0;
             int wstart = 0;
             int i;
@@ -34,11 +34,12 @@ namespace XVIDTOOL {
                         }
                     }
                 }
-                if(matchLength > 256) {
-                    matchLength = 256;
+                if(matchLength > 255) {
+                    matchLength = 255;
                 }
                 // Only matches of four or more bytes become a reference, since a reference costs
-                // three bytes; shorter ones are copied as they are.
+                // three bytes; shorter ones are copied as they are, except that a literal 15 is
+                // written as 15, 0, since no reference has length zero.
                 if(matchLength > 3) {
                     output[opos++] = 15;
                     output[opos++] = (byte)matchLength;
@@ -47,6 +48,9 @@ namespace XVIDTOOL {
                     i += matchLength - 1;
                 } else {
                     output[opos++] = input[i];
+                    if(input[i] == 15) {
+                        output[opos++] = 0;
+                    }
                 }
             }
             byte[] final = new byte[opos];

@@ -165,6 +165,9 @@ namespace XVIDTOOL.Tests
         {
             Assert.Equal(new byte[] { 7, 15, 5, 0 }, LZCompressor.Compress(new byte[] { 7, 7, 7, 7, 7, 7 }));
             Assert.Equal(new byte[] { 1, 2, 3 }, LZCompressor.Compress(new byte[] { 1, 2, 3 }));
+            // A run longer than 255 bytes is split, and a literal 15 is escaped as 15, 0.
+            Assert.Equal(new byte[] { 7, 15, 255, 0, 15, 44, 0 }, LZCompressor.Compress(Enumerable.Repeat((byte)7, 300).ToArray()));
+            Assert.Equal(new byte[] { 15, 0, 1 }, LZCompressor.Compress(new byte[] { 15, 1 }));
         }
     }
 }
