@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
@@ -17,8 +16,6 @@ namespace XVIDTOOL
         [STAThread]
         static void Main(string[] args)
         {
-            Assembly assembly = Assembly.GetEntryAssembly();
-
             Console.WriteLine("XVIDTOOL " + VERSION_STRING + " By Alex Example (alex@example.com)");
             if (args.Length == 0) { PrintHelp(); return; }
 
