@@ -396,7 +396,7 @@ Usage: XVIDEO infile [outfile] [arguments]
 
         private byte[] ExecuteTile(Bitmap inBmp)
         {
-            byte[] scArray = new byte[256];
+            byte[] tileData = new byte[256];
 
             //Check so parameters are according to specs
             if (inBmp.Width != 16 || inBmp.Height != 16) throw new ApplicationException("Tile size must be 16x16. Input file is " + inBmp.Width + "x" + inBmp.Height + ".");
@@ -418,7 +418,7 @@ Usage: XVIDEO infile [outfile] [arguments]
                         // Transparent pixels become 0. Color equality also compares alpha, and the
                         // key is built with full alpha, so only fully opaque pixels of the key
                         // colour match.
-                        if (Settings.Transparency && pixel == Settings.TransparencyKey) { scArray[arrayCounter++] = 0; continue; }
+                        if (Settings.Transparency && pixel == Settings.TransparencyKey) { tileData[arrayCounter++] = 0; continue; }
 
                         bool saturated = pixel.GetSaturation() > (Settings.SatThreshold / 255d);
                         // The hue term maps GetHue's 0-360 degrees onto 0-14, adds 8 for
@@ -434,12 +434,12 @@ Usage: XVIDEO infile [outfile] [arguments]
                         // and brightness+2 (2..7) into bits 0-2. The cast keeps only the low 8
                         // bits, so a negative hue wraps round. Mid red: hue -2, saturated,
                         // brightness 2 gives -32+8+2+2 = -20, stored as $EC.
-                        scArray[arrayCounter++] = (byte)((hue << 4) + (saturated ? 8 : 0) + brightness + 2);
+                        tileData[arrayCounter++] = (byte)((hue << 4) + (saturated ? 8 : 0) + brightness + 2);
                     }
                 }
             }
 
-            return scArray;
+            return tileData;
         }
 
         private byte[][] ExecuteTileset(Bitmap inBmp)
@@ -452,7 +452,7 @@ Usage: XVIDEO infile [outfile] [arguments]
             int heightTiles = ((inBmp.Height - Settings.OuterBorder) / (16 + Settings.Border));
 
             int tilesetTiles = widthTiles * heightTiles; if (tilesetTiles == 0) throw new ApplicationException("Tileset bitmap must be 16x16 or larger!");
-            byte[][] htArray = new byte[tilesetTiles][];
+            byte[][] tiles = new byte[tilesetTiles][];
 
             int counter = 0;
 
@@ -463,11 +463,11 @@ Usage: XVIDEO infile [outfile] [arguments]
                     // The tile origin is OuterBorder + x*16 + x*Border. Tiles are taken left to
                     // right, then top to bottom, which fixes the _0, _1, ... label numbering.
                     using (Bitmap tilebmp = inBmp.Clone(new Rectangle(Settings.OuterBorder + (x << 4) + (x * Settings.Border), Settings.OuterBorder + (y << 4) + (y * Settings.Border), 16, 16), inBmp.PixelFormat))
-                        htArray[counter++] = ExecuteTile(tilebmp);
+                        tiles[counter++] = ExecuteTile(tilebmp);
                 }
             }
 
-            return htArray;
+            return tiles;
         }
 
         private byte[] ExecuteSprite(Bitmap inBmp)
